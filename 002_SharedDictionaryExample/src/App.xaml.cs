@@ -1,0 +1,6 @@
+namespace SharedDictionaryExample
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
