@@ -41,8 +41,8 @@ namespace HelloWorld {
 
         private void subscription_Notified(object sender, GroupLab.Networking.SubscriptionEventArgs e)
         {
-            // After a clear, show the default text from the XAML instead of reading the entry.
-            string value = (e.Reason == GroupLab.Networking.SubscriptionNotification.DictionaryClear) ? "Click me" : (string)shDict.GetEntry(KEY).Value;
+            // After a clear or a remove there is no entry to read, so show the default text from the XAML.
+            string value = (e.Reason == GroupLab.Networking.SubscriptionNotification.DictionaryClear || e.Reason == GroupLab.Networking.SubscriptionNotification.Remove) ? "Click me" : (string)shDict.GetEntry(KEY).Value;
             // WPF controls can only be changed on their owning thread, hence Dispatcher.Invoke.
             this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => button1.Content = value.ToString()));
         }
