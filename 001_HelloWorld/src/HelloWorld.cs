@@ -44,7 +44,7 @@ namespace HelloWorld {
             // After a clear or a remove there is no entry to read, so show the default text from the XAML.
             string value = (e.Reason == GroupLab.Networking.SubscriptionNotification.DictionaryClear || e.Reason == GroupLab.Networking.SubscriptionNotification.Remove) ? "Click me" : (string)shDict.GetEntry(KEY).Value;
             // WPF controls can only be changed on their owning thread, hence Dispatcher.Invoke.
-            this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => button1.Content = value.ToString()));
+            this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Action(() => button1.Content = value));
         }
 
         private void button1_Click(object sender, System.Windows.RoutedEventArgs e) {
